@@ -9,9 +9,9 @@ namespace OfficeAddInstaller
         {
             return JsonConvert.SerializeObject(this);
         }
-        public static JsonOperationModelBase<T> FromJson(string json)
+        public static T FromJson(string json)
         {
-            return JsonConvert.DeserializeObject<JsonOperationModelBase<T>>(json);
+            return JsonConvert.DeserializeObject<T>(json);
         }
     }
 
