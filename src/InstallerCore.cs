@@ -14,6 +14,8 @@ namespace OfficeAddInstaller
     /// </summary>
     public class InstallerCore
     {
+        private const string OfficeKeyPath = @"Software\Microsoft\Office";
+
         private readonly AppBaseContext _AppCtx;
 
         /// <summary>
@@ -35,8 +37,7 @@ namespace OfficeAddInstaller
             var statuses = new Dictionary<string, AddinStatus>();
             foreach (var kv in appConfig.Addins)
             {
-                var addinPath = @"Software\Microsoft\Office\" + kv.Value.Host + @"\Addins\" + kv.Key;
-                using (var addinKey = Registry.CurrentUser.OpenSubKey(addinPath))
+                using (var addinKey = Registry.CurrentUser.OpenSubKey(AddinKeyPath(kv.Value.Host, kv.Key)))
                 {
                     var status = new AddinStatus
                     {
@@ -66,7 +67,7 @@ namespace OfficeAddInstaller
         private List<DisabledAddinInfo> FindDisabledAddins(AppConfig appConfig)
         {
             var disabledAddins = new List<DisabledAddinInfo>();
-            using (var officeKey = Registry.CurrentUser.OpenSubKey(@"Software\Microsoft\Office"))
+            using (var officeKey = Registry.CurrentUser.OpenSubKey(OfficeKeyPath))
             {
                 foreach (var officeVersion in officeKey?.GetSubKeyNames() ?? new string[0])
                 {
@@ -76,7 +77,7 @@ namespace OfficeAddInstaller
                     }
                     foreach (var kv in appConfig.Addins)
                     {
-                        using (var disabledKey = officeKey.OpenSubKey(officeVersion + "\\" + kv.Value.Host + @"\Resiliency\DisabledItems"))
+                        using (var disabledKey = Registry.CurrentUser.OpenSubKey(DisabledItemsKeyPath(officeVersion, kv.Value.Host)))
                         {
                             foreach (var valueName in disabledKey?.GetValueNames() ?? new string[0])
                             {
@@ -105,7 +106,7 @@ namespace OfficeAddInstaller
             foreach (var kv in appConfig.Addins)
             {
                 var vstoUri = new Uri(Path.Combine(_AppCtx.AppInstallPath, kv.Value.VstoPath)).AbsoluteUri;
-                using (var addinKey = Registry.CurrentUser.CreateSubKey(@"Software\Microsoft\Office\" + kv.Value.Host + @"\Addins\" + kv.Key))
+                using (var addinKey = Registry.CurrentUser.CreateSubKey(AddinKeyPath(kv.Value.Host, kv.Key)))
                 {
                     addinKey.SetValue("Manifest", vstoUri + "|vstolocal");
                     addinKey.SetValue("LoadBehavior", kv.Value.LoadBehavior, RegistryValueKind.DWord);
@@ -117,7 +118,7 @@ namespace OfficeAddInstaller
             }
             foreach (var disabled in DisabledAddins)
             {
-                using (var disabledKey = Registry.CurrentUser.OpenSubKey(@"Software\Microsoft\Office\" + disabled.OfficeVersion + "\\" + disabled.Host + @"\Resiliency\DisabledItems", true))
+                using (var disabledKey = Registry.CurrentUser.OpenSubKey(DisabledItemsKeyPath(disabled.OfficeVersion, disabled.Host), true))
                 {
                     disabledKey?.DeleteValue(disabled.ValueName, false);
                 }
@@ -180,6 +181,16 @@ namespace OfficeAddInstaller
                 }
                 _AppCtx.AppLogger.Information("[Repair] {VstoUri} added to the trusted addins", vstoUri);
             }
+        }
+
+        private static string AddinKeyPath(string host, string addinId)
+        {
+            return OfficeKeyPath + "\\" + host + @"\Addins\" + addinId;
+        }
+
+        private static string DisabledItemsKeyPath(string officeVersion, string host)
+        {
+            return OfficeKeyPath + "\\" + officeVersion + "\\" + host + @"\Resiliency\DisabledItems";
         }
 
         private string LocalText(Dictionary<string, string> texts)

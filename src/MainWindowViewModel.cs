@@ -9,23 +9,21 @@ namespace OfficeAddInstaller
         /// <summary>
         /// True when the latest scan or repair found WPS Office.
         /// </summary>
-        public bool ShowWpsGuide { get; private set; }
+        public bool ShowWpsGuide => _InstallerCore.IsWpsInstalled;
 
         public MainWindowViewModel(InstallerCore installerCore)
         {
             _InstallerCore = installerCore;
         }
 
-        public async Task StartScanAsync()
+        public Task StartScanAsync()
         {
-            await Task.Run(() => _InstallerCore.Scan());
-            ShowWpsGuide = _InstallerCore.IsWpsInstalled;
+            return Task.Run(() => _InstallerCore.Scan());
         }
 
-        public async Task StartRepairAsync(bool fixMessageDbReadonly)
+        public Task StartRepairAsync(bool fixMessageDbReadonly)
         {
-            await Task.Run(() => _InstallerCore.Repair(fixMessageDbReadonly));
-            ShowWpsGuide = _InstallerCore.IsWpsInstalled;
+            return Task.Run(() => _InstallerCore.Repair(fixMessageDbReadonly));
         }
 
         public Task StartDeepRepairAsync()
