@@ -12,7 +12,7 @@ namespace OfficeAddInstaller
     {
         public string IniPath { get; set; }
         
-        private ILogger Loger { get; set; }
+        private ILogger Logger { get; set; }
         private FileIniDataParser IniDataParser { get; set; }
 
         private IniData MyIniData { get; set; }
@@ -22,7 +22,7 @@ namespace OfficeAddInstaller
         public IniOperation(string path, Serilog.Core.Logger logger)
         {
             IniPath = path;
-            Loger = logger;
+            Logger = logger;
             // instantiate the class
             IniDataParser = new FileIniDataParser();
             if (!File.Exists(IniPath))
@@ -49,7 +49,7 @@ namespace OfficeAddInstaller
                 catch (Exception exc)
                 {
                     value = default_value;
-                    Loger?.Error( exc.StackTrace);
+                    Logger?.Error( exc.StackTrace);
                 }
                 return value;
             }
@@ -69,7 +69,7 @@ namespace OfficeAddInstaller
                 catch (Exception exc)
                 {
                     success = false;
-                    Loger?.Error( exc.StackTrace);
+                    Logger?.Error( exc.StackTrace);
                 }
                 return success;
             }
