@@ -14,25 +14,25 @@ namespace OfficeAddInstaller
         {
             Console.WriteLine("OfficeAI addin Remove Pre-Ver Trash is running...");
 
-            List<string> anticipant_list = new List<string>();
+            List<string> addin_id_list = new List<string>();
             foreach (var kv in appConfig.Addins)
             {
                 var addin_id = kv.Key;
                 var addin = kv.Value;
-                anticipant_list.Add(addin_id);
+                addin_id_list.Add(addin_id);
                 if (!string.IsNullOrEmpty(addin.Host))
                 {
                     DeleteVSTORegistryKey(addin.Host, addin_id);
                 }
             }
-            if (anticipant_list.Count == 0)
+            if (addin_id_list.Count == 0)
             {
                 Console.WriteLine("No pre-ver addin found.");
                 return false;
             }
-            DeleteVSTOSolutionKeys(anticipant_list);
-            DeleteVSTOSolutionMetaKeys(anticipant_list);
-            DeleteVSTOTrustKeys(anticipant_list);
+            DeleteVSTOSolutionKeys(addin_id_list);
+            DeleteVSTOSolutionMetaKeys(addin_id_list);
+            DeleteVSTOTrustKeys(addin_id_list);
             DeleteLocalAppDataApps(appConfig.PublicKeyToken);
             Console.WriteLine("OfficeAI addin Remove Pre-Ver Trash is finished.");
             return true;
@@ -188,11 +188,11 @@ namespace OfficeAddInstaller
                 }
                 var addinBasePath = @"Software\Microsoft\Office\" + AppName + @"\Addins\";
                 var addinPath = addinBasePath + KeyName;
-                var addinBaseRegKey = Registry.CurrentUser.OpenSubKey(addinPath, true);
-                if (addinBaseRegKey != null)
+                var addinRegKey = Registry.CurrentUser.OpenSubKey(addinPath, true);
+                if (addinRegKey != null)
                 {
                     Registry.CurrentUser.DeleteSubKey(addinPath);
-                    addinBaseRegKey.Close();
+                    addinRegKey.Close();
                 }
             }
             catch (Exception)
