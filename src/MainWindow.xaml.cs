@@ -49,19 +49,18 @@ namespace OfficeAddInstaller
 
         private async void RepairBtn_Click(object sender, RoutedEventArgs e)
         {
-            bool FixMessageDbReadonly = false;
+            bool fixMessageDbReadonly = false;
             if (this._AppCtx.AppOpts.FixMessageDbReadonly && !_FixedMessageDbReadonly)
             {
-                var title = Properties.Resources.RepairMainTitle;
-                var msgResult = MessageBox.Show(Properties.Resources.FixMessageDbReadonlyMessage, title, MessageBoxButton.YesNo, MessageBoxImage.Question);
+                var msgResult = MessageBox.Show(Properties.Resources.FixMessageDbReadonlyMessage, Properties.Resources.RepairMainTitle, MessageBoxButton.YesNo, MessageBoxImage.Question);
                 if (msgResult == MessageBoxResult.Yes)
                 {
-                    FixMessageDbReadonly = true;
+                    fixMessageDbReadonly = true;
                     _FixedMessageDbReadonly = true;
                 }
             }
 
-            await _viewModel.StartRepairAsync(FixMessageDbReadonly);
+            await _viewModel.StartRepairAsync(fixMessageDbReadonly);
 
             // Show WPS repair guide if needed
             ShowWpsGuideIfNeeded();
@@ -112,22 +111,22 @@ namespace OfficeAddInstaller
         private void ViewResultBtn_Click(object sender, RoutedEventArgs e)
         {
             // Get button that opened context menu.
-            Button? classicMenuBtn = sender as Button;
-            if(classicMenuBtn != null)
+            Button? viewResultBtn = sender as Button;
+            if(viewResultBtn != null)
             {
-                classicMenuBtn.ContextMenu!.PlacementTarget = classicMenuBtn;
-                classicMenuBtn.ContextMenu.IsOpen = true;
+                viewResultBtn.ContextMenu!.PlacementTarget = viewResultBtn;
+                viewResultBtn.ContextMenu.IsOpen = true;
             }
         }
 
         private void RunWordBtn_Click(object sender, RoutedEventArgs e)
         {
-            IList<string> wordThings = new List<string> { "WPS.exe", "WINWORD.EXE" };
-            foreach (var thingToRun in wordThings)
+            IList<string> wordExecutables = new List<string> { "WPS.exe", "WINWORD.EXE" };
+            foreach (var executable in wordExecutables)
             {
                 try
                 {
-                    Process.Start(thingToRun);
+                    Process.Start(executable);
                     return;
                 }
                 catch (Exception ex)
@@ -139,12 +138,12 @@ namespace OfficeAddInstaller
 
         private void RunExcelBtn_Click(object sender, RoutedEventArgs e)
         {
-            IList<string> excelThings = new List<string> { "Excel.exe", "WPS.exe" };
-            foreach (var thingToRun in excelThings)
+            IList<string> excelExecutables = new List<string> { "Excel.exe", "WPS.exe" };
+            foreach (var executable in excelExecutables)
             {
                 try
                 {
-                    Process.Start(thingToRun);
+                    Process.Start(executable);
                     return;
                 }
                 catch (Exception ex)
@@ -189,9 +188,9 @@ namespace OfficeAddInstaller
 
         private async void DeepRepairBtn_Click(object sender, RoutedEventArgs e)
         {
-            var diaplogResult = MessageBox.Show(Properties.Resources.DeepRepairAskTip,
+            var dialogResult = MessageBox.Show(Properties.Resources.DeepRepairAskTip,
                 Properties.Resources.RepairMainTitle, MessageBoxButton.YesNo, MessageBoxImage.Question);
-            if(diaplogResult == MessageBoxResult.Yes)
+            if(dialogResult == MessageBoxResult.Yes)
             {
                 await _viewModel.StartDeepRepairAsync();
                 await _viewModel.StartScanAsync();
